@@ -73,9 +73,9 @@ namespace OperationControl.Controls
         /// </summary>
         private bool dragLeft = false, dragMid = false;
 
-        private readonly List<AgroBase.Models.LivoxBboxModel> boxes = new();
+        private readonly List<LivoxBboxModel> boxes = new();
 
-        public void SetBboxes(IEnumerable<AgroBase.Models.LivoxBboxModel> list)
+        public void SetBboxes(IEnumerable<LivoxBboxModel> list)
         {
             // Replaces rather than appends, and a null list leaves no boxes. The sequence is
             // enumerated once here, so items added to it later appear only after another call.
@@ -239,7 +239,7 @@ namespace OperationControl.Controls
             // Blending is enabled only for the translucent faces and turned off before the
             // outline, so nothing drawn afterwards blends.
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             GL.Color4(System.Drawing.Color.FromArgb(50, 255, 180, 0));
             // Every vertex is passed as (x, z, y), so the box's z range lies along GL's vertical
             // axis and its y range along GL's depth axis.

@@ -9,7 +9,6 @@
  * and CriarDadosMapa, which exports the selected roads.
  */
 using AgroBase.Models;
-using AgroBase.Repository;
 using BruTile;
 using BruTile.MbTiles;
 using BruTile.Predefined;

@@ -16,8 +16,6 @@ using AgroBase;
 using AgroBase.Models;
 using AgroBase.Models.Enums;
 using AgroBase.Models.Operacoes;
-using GpsService;
-using MqttService;
 using Newtonsoft.Json;
 
 using System.Diagnostics;

@@ -346,15 +346,15 @@ namespace OperationControl.Services
             // ScanAndConnectAsync.
             BaseFix = new BaseFixService(PortaGps, this);
             bool sucesso = await BaseFix.FixarBaseViaNtripAsync(
-                   porta_usb_rtk: "com3",
-                   porta_usb_nmea: "com3",
-                   porta_saida: "com3",
-                   base_id: "957",
-                   intervalo_amostragem: 120,
-                   tempoMaxFixacao: 600,
-                   distance_min: 3.5,
-                   ativarNtripAsync: () => cp(),
-                   desativarNtripAsync: () => cr());
+                   portaUsb: "com3",
+                   portaEntrada: "com3",
+                   portaSaida: "com3",
+                   baseId: "957",
+                   segsFixEstavel: 120,
+                   maxJanelaSegs: 600,
+                   madK: 3.5,
+                   startNtrip: () => cp(),
+                   stopNtrip: () => cr());
 
             if (!sucesso)
             {
