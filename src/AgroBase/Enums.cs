@@ -95,7 +95,6 @@ namespace AgroBase.Models.Enums
 
     public enum TiposControladorDirecional
     {
-        Manual,
         Automatico_Visual
     }
 
@@ -124,8 +123,7 @@ namespace AgroBase.Models.Enums
 
     public enum FuncoesPinout
     {
-        Action,
-        Reading
+        Action
     }
 
     /// <summary>
@@ -136,7 +134,6 @@ namespace AgroBase.Models.Enums
         NoFix = 0,
         Autonomous = 1,
         DGPS = 2,
-        PPS = 3,
         RTK_Fixed = 4,
         RTKFIXADO = RTK_Fixed,
         RTK = RTK_Fixed,

@@ -68,7 +68,7 @@ public class RegrasTests
     {
         var json = """
         {"RoverId":"R1","Configurado":true,"Modo":null,
-         "Controle":{"DirAnguloMaximo":30,"DirTipoMovimento":1,"PulverizadorAutomatico":true,"AtuPressaoLinha":42.5},
+         "Controle":{"DirAnguloMaximo":30,"DirTipoMovimento":0,"PulverizadorAutomatico":true,"AtuPressaoLinha":42.5},
          "ModulosMandatorios":[{"Dispositivo":"MOV","Mandatorio":true,"ComponentesEmUso":{"DF":true}}]}
         """;
         var parametros = JsonConvert.DeserializeObject<OperacaoParametrosModel>(json)!;
