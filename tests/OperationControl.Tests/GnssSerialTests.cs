@@ -50,9 +50,7 @@ public class GnssSerialTests(BaseMqtt base_)
             await using var rtcm = await Escuta.Abrir(VariaveisMonitoramento.TopicoMqttRTCM);
             var quadro = new byte[] { 0xD3, 0x00, 0x02, 0x3E, 0xD0, 0x11, 0x22, 0x33 };
             porta.Write(quadro, 0, quadro.Length);
-            byte[]? recebido = null;
-            for (var i = 0; i < 100 && !rtcm.Recebidas.TryDequeue(out recebido); i++) await Task.Delay(50);
-            Assert.Equal(quadro, recebido);
+            Assert.Equal(quadro, await rtcm.ProximosBytes());
             gps.Disconnect();
         }
         finally

@@ -28,11 +28,14 @@ public sealed class Escuta : IAsyncDisposable
     public Task Publicar(string topico, string mensagem) => _cliente.PublishStringAsync(topico, mensagem);
 
     public async Task<string> Proxima(int timeoutMs = 5000)
+        => System.Text.Encoding.UTF8.GetString(await ProximosBytes(timeoutMs));
+
+    public async Task<byte[]> ProximosBytes(int timeoutMs = 5000)
     {
         var fim = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (DateTime.UtcNow < fim)
         {
-            if (Recebidas.TryDequeue(out var dados)) return System.Text.Encoding.UTF8.GetString(dados);
+            if (Recebidas.TryDequeue(out var dados)) return dados;
             await Task.Delay(20);
         }
         throw new TimeoutException("nada chegou");

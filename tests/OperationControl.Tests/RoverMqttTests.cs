@@ -122,9 +122,6 @@ public class RoverMqttTests(BaseMqtt base_)
 
         var quadro = new byte[] { 0xD3, 0x00, 0x02, 0x3E, 0xD0, 0xFF, 0x00, 0x80 };
         VariaveisControleOperacao.EnviarDadosCorrecaoRTCM(quadro);
-        var fim = DateTime.UtcNow.AddSeconds(5);
-        byte[]? recebido = null;
-        while (!rtcm.Recebidas.TryDequeue(out recebido) && DateTime.UtcNow < fim) await Task.Delay(20);
-        Assert.Equal(quadro, recebido);
+        Assert.Equal(quadro, await rtcm.ProximosBytes());
     }
 }
