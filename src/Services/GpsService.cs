@@ -1226,8 +1226,9 @@ namespace OperationControl.Services
             if (!IsConnected || LoopRTK_Ntrip || !APIService.HasInternet)
                 return;
             LoopRTK_Ntrip = true;
-            string host = "gps-ntrip.ibge.gov.br";
-            int port = 2101;
+            // The NTRIP_HOST and NTRIP_PORTA environment variables point it at another caster, e.g. on this machine.
+            string host = Environment.GetEnvironmentVariable("NTRIP_HOST") ?? "gps-ntrip.ibge.gov.br";
+            int port = int.TryParse(Environment.GetEnvironmentVariable("NTRIP_PORTA"), out int portaNtrip) ? portaNtrip : 2101;
             string mountpoint = "EESC0";
 
             // Credenciais – ajuste conforme seu caso. Deixe vazio se não exigir autenticação.

@@ -1,61 +1,132 @@
-using System.Diagnostics;
-using System.IO.Ports;
+using System.Globalization;
 using System.Reflection;
-using System.Text;
 using AgroBase.Models.Enums;
+using AgroBase.Services;
 using AgroMonitor;
+using GnssSimulado;
 using OperationControl.Services;
 using Xunit;
 
 namespace OperationControl.Tests;
 
 /// <summary>
-/// A fake UM982 on a pty pair made by socat: the receiver side streams NMEA, and GpsService
-/// connects to the other side through its own port check. Port scanning lists only real serial
-/// devices, so the check is called on the pty directly.
+/// GpsService on the UM982 stand-in (stubs/GnssSimulado). Port scanning lists only real serial
+/// devices, so the port check that ScanAndConnectAsync runs is called on the pty directly.
 /// </summary>
 [Collection("mqtt")]
-public class GnssSerialTests(BaseMqtt base_)
+public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
 {
-    [Fact]
-    public async Task ReceptorNmeaPreencheLeituraERtcmSaiCruNoMqtt()
+    private readonly ReceptorUm982 receptor = new(Directory.CreateTempSubdirectory().FullName);
+    private readonly GpsService gps = new();
+
+    private Task Chamar(string metodo, params object[] argumentos)
+        => (Task)typeof(GpsService).GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(gps, argumentos)!;
+
+    private async Task Conectar()
+        => Assert.True(await (Task<bool>)Chamar("TryConnectOnPortAsync", receptor.PortaPrograma, 1500, CancellationToken.None));
+
+    private static async Task Esperar(Func<bool> condicao, int timeoutMs = 5000)
     {
-        var pasta = Directory.CreateTempSubdirectory().FullName;
-        string programa = Path.Combine(pasta, "gnss"), receptor = Path.Combine(pasta, "receptor");
-        using var socat = Process.Start("socat", $"pty,raw,echo=0,link={programa} pty,raw,echo=0,link={receptor}");
+        var fim = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condicao())
+        {
+            Assert.True(DateTime.UtcNow < fim, "a condição não chegou a tempo");
+            await Task.Delay(20);
+        }
+    }
+
+    public void Dispose()
+    {
+        gps.Disconnect();
+        receptor.Dispose();
+    }
+
+    [Fact]
+    public async Task NmeaDoReceptorPreencheLeituraERtcmSaiCruNoMqtt()
+    {
+        // The THS parser reads decimals in the culture of the station's Brazilian Windows.
+        var cultura = CultureInfo.DefaultThreadCurrentCulture;
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-BR");
         try
         {
-            while (!File.Exists(programa) || !File.Exists(receptor)) await Task.Delay(20);
-            using var porta = new SerialPort(receptor, 115200);
-            porta.Open();
-            const string gga = "$GNGGA,125239.00,2347.66704552,S,04638.29711708,W,4,25,0.8,731.336,M,-21.165,M,0.5,0149*7C\r\n";
-            using var fim = new CancellationTokenSource();
-            var transmissao = Task.Run(async () =>
-            {
-                while (!fim.IsCancellationRequested) { porta.Write(gga); await Task.Delay(100); }
-            });
-
-            var gps = new GpsService();
-            var conectar = typeof(GpsService).GetMethod("TryConnectOnPortAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            Assert.True(await (Task<bool>)conectar.Invoke(gps, [programa, 1500, CancellationToken.None])!);
-
-            for (var i = 0; i < 50 && gps.UltimaLeitura.QualidadeFix != TiposCorrecaoGPS.RTK_Fixed; i++) await Task.Delay(100);
-            Assert.Equal(-23.79445076, gps.UltimaLeitura.Latitude, 6);
-            Assert.Equal(-46.63828528, gps.UltimaLeitura.Longitude, 6);
-            Assert.Equal(710.171, gps.UltimaLeitura.AltitudeElipsoidal, 3);
-            Assert.Equal(25, gps.UltimaLeitura.NumeroSatelites);
-
-            fim.Cancel();
-            await transmissao;
-            await using var rtcm = await Escuta.Abrir(VariaveisMonitoramento.TopicoMqttRTCM);
-            var quadro = new byte[] { 0xD3, 0x00, 0x02, 0x3E, 0xD0, 0x11, 0x22, 0x33 };
-            porta.Write(quadro, 0, quadro.Length);
-            Assert.Equal(quadro, await rtcm.ProximosBytes());
-            gps.Disconnect();
+            await Conectar();
+            receptor.EnviarThs();
+            await Esperar(() => gps.UltimaLeitura.QualidadeFix == TiposCorrecaoGPS.RTK_Fixed && gps.UltimaLeitura.OrientacaoReal != 0);
         }
         finally
         {
-            socat?.Kill();
+            CultureInfo.DefaultThreadCurrentCulture = cultura;
         }
+        Assert.Equal(-23.79445076, gps.UltimaLeitura.Latitude, 6);
+        Assert.Equal(-46.63828528, gps.UltimaLeitura.Longitude, 6);
+        Assert.Equal(710.171, gps.UltimaLeitura.AltitudeElipsoidal, 3);
+        Assert.Equal(25, gps.UltimaLeitura.NumeroSatelites);
+        Assert.Equal(77.52, gps.UltimaLeitura.OrientacaoReal, 2);
+
+        await using var rtcm = await Escuta.Abrir(VariaveisMonitoramento.TopicoMqttRTCM);
+        byte[] payload = [0x3E, 0xD0, 0x11, 0x22, 0x33];
+        receptor.EnviarRtcm(payload);
+        Assert.Equal(ReceptorUm982.QuadroRtcm(payload), await rtcm.ProximosBytes());
+    }
+
+    [Fact]
+    public async Task FixacaoDaBaseDescartaAmostraDiscrepanteEAplicaAMediaDasOutras()
+    {
+        await Conectar();
+        APIService.HasInternet = true;
+        var baseFix = new BaseFixService(gps.PortaGps!, gps) { FixLiberado = true };
+        var fixacao = baseFix.FixarBaseViaNtripAsync(segsFixEstavel: 3, maxJanelaSegs: 60);
+        double lat0 = receptor.Latitude, alt0 = receptor.Altitude;
+        for (int i = 0; !fixacao.IsCompleted; i++)
+        {
+            // Sample 3 lies about 110 m and 5 m off; the others spread over centimetres.
+            receptor.Latitude = lat0 + (i == 3 ? 1e-3 : 1e-7 * (i % 5 - 2));
+            receptor.Altitude = alt0 + (i == 3 ? 5 : 0.01 * (i % 5 - 2));
+            receptor.EnviarGga();
+            int amostras = baseFix.amostras_pos.Count;
+            await Esperar(() => Math.Abs(gps.UltimaLeitura.Latitude - receptor.Latitude) < 1e-9
+                && Math.Abs(gps.UltimaLeitura.Altitude - receptor.Altitude) < 1e-4);
+            // Under WPF the screen refresh after each GGA advances the heartbeat that the sampler waits for.
+            gps.UltimaLeitura.Heartbeat++;
+            await Esperar(() => baseFix.amostras_pos.Count > amostras || fixacao.IsCompleted);
+        }
+
+        Assert.True(await fixacao);
+        Assert.Single(baseFix.amostras_pos, a => a.LatDeg > lat0 + 1e-4);
+        var boas = baseFix.amostras_pos.Where(a => a.LatDeg < lat0 + 1e-4).ToList();
+        var ci = CultureInfo.InvariantCulture;
+        Assert.Contains($"mode base 957 {boas.Average(a => a.LatDeg).ToString("0.000000000", ci)} "
+            + $"{boas.Average(a => a.LonDeg).ToString("0.000000000", ci)} {boas.Average(a => a.AltElipsoidalM).ToString("0.000", ci)}",
+            receptor.Comandos);
+    }
+
+    [Fact]
+    public async Task SemInternetAConfiguracaoFixaABaseNoProprioReceptor()
+    {
+        await Conectar();
+        APIService.HasInternet = false;
+        await gps.ConfigurarModulo();
+        await Esperar(() => receptor.Comandos.Contains("saveconfig"));
+        Assert.Contains("mode base 957 time 60 0", receptor.Comandos);
+        Assert.Contains("RTCM1074 com3 1", receptor.Comandos);
+    }
+
+    [Fact]
+    public async Task CorrecaoNtripVaiDoCasterAoReceptorAteSerParada()
+    {
+        using var caster = new CasterNtrip();
+        Environment.SetEnvironmentVariable("NTRIP_HOST", "localhost");
+        Environment.SetEnvironmentVariable("NTRIP_PORTA", caster.Porta.ToString());
+        await Conectar();
+        APIService.HasInternet = true;
+        await Chamar("cp");
+        var quadro = ReceptorUm982.QuadroRtcm(caster.Payload);
+        await Esperar(() => receptor.Correcoes.Any(c => c.SequenceEqual(quadro)));
+
+        await Chamar("cr");
+        await Task.Delay(300);
+        int recebidas = receptor.Correcoes.Count;
+        await Task.Delay(500);
+        Assert.Equal(recebidas, receptor.Correcoes.Count);
     }
 }

@@ -14,7 +14,7 @@ namespace AgroBase.Services
 
         public static string EnderecoVerificacao { get; set; } = "http://www.msftconnecttest.com/connecttest.txt";
 
-        public static bool HasInternet { get; private set; }
+        public static bool HasInternet { get; internal set; }
 
         public static void IniciarRotinas()
         {
