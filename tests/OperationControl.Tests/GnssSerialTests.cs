@@ -25,16 +25,6 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
     private async Task Conectar()
         => Assert.True(await (Task<bool>)Chamar("TryConnectOnPortAsync", receptor.PortaPrograma, 1500, CancellationToken.None));
 
-    private static async Task Esperar(Func<bool> condicao, int timeoutMs = 5000)
-    {
-        var fim = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condicao())
-        {
-            Assert.True(DateTime.UtcNow < fim, "a condição não chegou a tempo");
-            await Task.Delay(20);
-        }
-    }
-
     public void Dispose()
     {
         gps.Disconnect();
@@ -51,7 +41,7 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
         {
             await Conectar();
             receptor.EnviarThs();
-            await Esperar(() => gps.UltimaLeitura.QualidadeFix == TiposCorrecaoGPS.RTK_Fixed && gps.UltimaLeitura.OrientacaoReal != 0);
+            await Espera.Ate(() => gps.UltimaLeitura.QualidadeFix == TiposCorrecaoGPS.RTK_Fixed && gps.UltimaLeitura.OrientacaoReal != 0);
         }
         finally
         {
@@ -84,11 +74,11 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
             receptor.Altitude = alt0 + (i == 3 ? 5 : 0.01 * (i % 5 - 2));
             receptor.EnviarGga();
             int amostras = baseFix.amostras_pos.Count;
-            await Esperar(() => Math.Abs(gps.UltimaLeitura.Latitude - receptor.Latitude) < 1e-9
+            await Espera.Ate(() => Math.Abs(gps.UltimaLeitura.Latitude - receptor.Latitude) < 1e-9
                 && Math.Abs(gps.UltimaLeitura.Altitude - receptor.Altitude) < 1e-4);
             // Under WPF the screen refresh after each GGA advances the heartbeat that the sampler waits for.
             gps.UltimaLeitura.Heartbeat++;
-            await Esperar(() => baseFix.amostras_pos.Count > amostras || fixacao.IsCompleted);
+            await Espera.Ate(() => baseFix.amostras_pos.Count > amostras || fixacao.IsCompleted);
         }
 
         Assert.True(await fixacao);
@@ -106,7 +96,7 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
         await Conectar();
         APIService.HasInternet = false;
         await gps.ConfigurarModulo();
-        await Esperar(() => receptor.Comandos.Contains("saveconfig"));
+        await Espera.Ate(() => receptor.Comandos.Contains("saveconfig"));
         Assert.Contains("mode base 957 time 60 0", receptor.Comandos);
         Assert.Contains("RTCM1074 com3 1", receptor.Comandos);
     }
@@ -121,7 +111,7 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
         APIService.HasInternet = true;
         await Chamar("cp");
         var quadro = ReceptorUm982.QuadroRtcm(caster.Payload);
-        await Esperar(() => receptor.Correcoes.Any(c => c.SequenceEqual(quadro)));
+        await Espera.Ate(() => receptor.Correcoes.Any(c => c.SequenceEqual(quadro)));
 
         await Chamar("cr");
         await Task.Delay(300);

@@ -32,13 +32,9 @@ public sealed class Escuta : IAsyncDisposable
 
     public async Task<byte[]> ProximosBytes(int timeoutMs = 5000)
     {
-        var fim = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < fim)
-        {
-            if (Recebidas.TryDequeue(out var dados)) return dados;
-            await Task.Delay(20);
-        }
-        throw new TimeoutException("nada chegou");
+        byte[]? dados = null;
+        await Espera.Ate(() => Recebidas.TryDequeue(out dados), timeoutMs);
+        return dados!;
     }
 
     public async ValueTask DisposeAsync()
@@ -46,4 +42,20 @@ public sealed class Escuta : IAsyncDisposable
         await _cliente.DisconnectAsync();
         _cliente.Dispose();
     }
+}
+
+/// <summary>Polls a condition every 20 ms until it holds, or throws after timeoutMs.</summary>
+public static class Espera
+{
+    public static async Task Ate(Func<Task<bool>> condicao, int timeoutMs = 5000)
+    {
+        var fim = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!await condicao())
+        {
+            if (DateTime.UtcNow >= fim) throw new TimeoutException("a condição não chegou a tempo");
+            await Task.Delay(20);
+        }
+    }
+
+    public static Task Ate(Func<bool> condicao, int timeoutMs = 5000) => Ate(() => Task.FromResult(condicao()), timeoutMs);
 }

@@ -15,7 +15,7 @@ public class MqttServiceTests
         await servico.AdicionarNovoTopico("teste/dispositivos", true, 1, m => { lock (recebidas) recebidas.Add(m.Mensagem); return Task.CompletedTask; });
         await using var publicador = await Escuta.Abrir("teste/nada");
 
-        await EsperarAte(async () => { await publicador.Publicar("teste/dispositivos", "R9"); return recebidas.Count > 0; });
+        await Espera.Ate(async () => { await publicador.Publicar("teste/dispositivos", "R9"); return recebidas.Count > 0; });
         Assert.Equal("R9", recebidas[0]);
 
         await servico.UnsubscribeAsync(servico.Topicos.Single());
@@ -32,7 +32,7 @@ public class MqttServiceTests
         var recebidas = new List<string>();
         await servico.AdicionarNovoTopico("teste/reconexao", true, 1, m => { lock (recebidas) recebidas.Add(m.Mensagem); return Task.CompletedTask; });
         await using var publicador = await Escuta.Abrir("teste/nada");
-        await EsperarAte(async () => { await publicador.Publicar("teste/reconexao", "antes"); return recebidas.Count > 0; });
+        await Espera.Ate(async () => { await publicador.Publicar("teste/reconexao", "antes"); return recebidas.Count > 0; });
 
         // A client with the same id takes the session over, so the broker drops the service.
         var intruso = new MqttClientFactory().CreateMqttClient();
@@ -40,16 +40,6 @@ public class MqttServiceTests
         await intruso.DisconnectAsync();
         lock (recebidas) recebidas.Clear();
 
-        await EsperarAte(async () => { await publicador.Publicar("teste/reconexao", "depois"); return recebidas.Contains("depois"); });
-    }
-
-    private static async Task EsperarAte(Func<Task<bool>> condicao)
-    {
-        for (var i = 0; i < 50; i++)
-        {
-            if (await condicao()) return;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException();
+        await Espera.Ate(async () => { await publicador.Publicar("teste/reconexao", "depois"); return recebidas.Contains("depois"); });
     }
 }
