@@ -75,9 +75,10 @@ namespace OperationControl.Models
         public static string SelectedRoverId { get; set; } = BaseMarkerID;
 
         /// <summary>
-        /// Null when no listed rover has the selected id; read without taking _RoversLock.
+        /// Null when no listed rover has the selected id; read under _RoversLock, because the
+        /// parameters handler replaces entries from MQTT callbacks.
         /// </summary>
-        public static OperacaoParametrosModel? RoverEmFoco => RoversNaRede.FirstOrDefault(x => x.RoverId == SelectedRoverId);
+        public static OperacaoParametrosModel? RoverEmFoco { get { lock (_RoversLock) return RoversNaRede.FirstOrDefault(x => x.RoverId == SelectedRoverId); } }
 
         public static bool BaseEmFoco => SelectedRoverId == BaseMarkerID;
 
@@ -222,8 +223,7 @@ namespace OperationControl.Models
                         var dispositivos_ids = new List<string>() { BaseMarkerID }; //Obtém os IDs dos dispositivos na rede 
                         // The base id comes first; Union drops duplicates and keeps first-seen
                         // order, e.g. rovers R1, R2 give BASE, R1, R2. The parameter request that
-                        // follows goes to SelectedRoverId, so it reaches device_id only when that
-                        // rover is the selected one.
+                        // follows goes to device_id, whichever device is selected.
                         lock (_RoversLock)
                         {
                             dispositivos_ids = dispositivos_ids.Union(RoversNaRede.Select(x => x.RoverId).ToList()).ToList();
@@ -231,7 +231,7 @@ namespace OperationControl.Models
                         ((App)App.Current).Shell.Main?.AtualizarListaDispositivos(dispositivos_ids); //Atualiza a lista no main window
 
                         //Requisita os dados de configuração do novo rover
-                        RequisitarParametrosOperacao();
+                        RequisitarParametrosOperacao(device_id);
                     }
                 }
 
@@ -444,12 +444,12 @@ namespace OperationControl.Models
         }
 
         /// <summary>
-        /// Asks the selected rover for its parameters; its entry changes only when a message
-        /// arrives on its parameters topic.
+        /// Asks the given rover, or else the selected one, for its parameters; its entry changes
+        /// only when a message arrives on its parameters topic.
         /// </summary>
-        public static void RequisitarParametrosOperacao()
+        public static void RequisitarParametrosOperacao(string? rover_id = null)
         {
-            EnviarDadosControle(SelectedRoverId,
+            EnviarDadosControle(rover_id ?? SelectedRoverId,
                 new OperacaoComandoBaseModel()
                 {
                     Momento = DateTime.Now,

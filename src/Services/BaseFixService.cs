@@ -140,12 +140,12 @@ namespace OperationControl.Services
             segundosFixEstavel = segsFixEstavel;
             maxJanelaSegundos = maxJanelaSegs;
 
-            await ConfigurarComoRoverParadoAsync(portaUsb, portaEntrada);
-
-            if (startNtrip != null) await startNtrip.Invoke();
-
             try
             {
+                await ConfigurarComoRoverParadoAsync(portaUsb, portaEntrada);
+
+                if (startNtrip != null) await startNtrip.Invoke();
+
                 var amostras = await EsperarFixEAmostrarAsync();
                 // A run that never reached fixed, or held it only briefly, yields fewer than 10
                 // samples and is reported as failed without changing the receiver's base
@@ -174,8 +174,9 @@ namespace OperationControl.Services
             }
             finally
             {
-                // Runs on every exit from the try, including exceptions, so NTRIP is stopped, the
-                // end time stamped and the in-progress flag cleared.
+                // Runs on every exit from the try, including exceptions from the receiver setup or
+                // the NTRIP start, so NTRIP is stopped, the end time stamped and the in-progress
+                // flag cleared.
                 if (stopNtrip != null) await stopNtrip.Invoke();
                 fimProcesso = DateTime.UtcNow;
                 CorrecaoEmAndamento = false;

@@ -117,21 +117,33 @@ namespace OperationControl.Services
             if (tmrCheckRunning) return;         // evita re-entrância
 
             tmrCheckRunning = true;              // trava antes do 1º await
-            if (!IsConnected)
+            try
             {
-                // The 1500 ms value is used both as the serial read and write timeout and as the
-                // sampling window for each port.
-                bool conectado = await ScanAndConnectAsync(1500);
-                if (conectado)
+                if (!IsConnected)
                 {
-                    Variaveis.MostrarLog($"GPS conectado na porta {PortName}");
-                }
-                else
-                {
-                    Variaveis.MostrarLog($"Nenhum GPS UM982 encontrado :(");
+                    // The 1500 ms value is used both as the serial read and write timeout and as
+                    // the sampling window for each port.
+                    bool conectado = await ScanAndConnectAsync(1500);
+                    if (conectado)
+                    {
+                        Variaveis.MostrarLog($"GPS conectado na porta {PortName}");
+                    }
+                    else
+                    {
+                        Variaveis.MostrarLog($"Nenhum GPS UM982 encontrado :(");
+                    }
                 }
             }
-            tmrCheckRunning = false;             // destrava quando termina
+            catch (Exception ex)
+            {
+                // Nothing awaits this method, so an error in the configuration or base fix is
+                // logged here instead of ending the process.
+                Variaveis.MostrarLog("Erro ao conectar o GPS: " + ex.Message);
+            }
+            finally
+            {
+                tmrCheckRunning = false;             // destrava quando termina
+            }
         }
         /// <summary>
         /// Characters of the NMEA sentence being built, from '$' up to but not including the line
@@ -254,8 +266,9 @@ namespace OperationControl.Services
 
         /// <summary>
         /// Polls the port every 50 ms and appends whatever bytes are waiting, decoded as ASCII. It
-        /// stops when timeoutMs passes, ct is cancelled, a read fails, or the text contains "$GP"
-        /// or "$GN". For example, a chunk holding "$GNGGA" ends sampling at once. A cancelled
+        /// stops when timeoutMs passes, ct is cancelled, a read fails, or the text contains a
+        /// header that EhGpsUm982OuNmea accepts. For example, a chunk holding "$GNGGA" ends
+        /// sampling at once, while "$GNRMC" or a cut "$GN" does not. A cancelled
         /// Task.Delay throws out of this method into the caller's catch.
         /// </summary>
         private async Task<string> LerAmostraAsync(SerialPort porta, int timeoutMs, CancellationToken ct)
@@ -279,7 +292,7 @@ namespace OperationControl.Services
                         {
                             buffer.Append(Encoding.ASCII.GetString(temp, 0, lidos));
                             // pare cedo se já viu algo típico
-                            if (buffer.ToString().Contains("$GP") || buffer.ToString().Contains("$GN") || buffer.ToString().Contains("$GNGGA") || buffer.ToString().Contains("$GNTHS"))
+                            if (EhGpsUm982OuNmea(buffer.ToString()))
                                 break;
                         }
                     }
@@ -293,9 +306,8 @@ namespace OperationControl.Services
 
         /// <summary>
         /// Accepts the sample only if it contains one of these specific sentence headers, and
-        /// rejects an empty or null sample. For example, a sample holding only "$GNRMC" stops
-        /// LerAmostraAsync early because it contains "$GN", but it is rejected here, so that port
-        /// is closed.
+        /// rejects an empty or null sample. For example, a sample holding only "$GNRMC" is
+        /// rejected here, so that port is closed.
         /// </summary>
         private bool EhGpsUm982OuNmea(string? recebido)
         {
@@ -814,38 +826,40 @@ namespace OperationControl.Services
 
         /// <summary>
         /// Reads only the magnetic variation from "$GNRMC"; its position, speed and date are not
-        /// used. The point is swapped for a comma and parsed with the current culture, and a failed
-        /// parse stores 0. A sentence with fewer than eleven fields throws, and the caller logs it.
+        /// used. It is parsed with the invariant culture, a failed parse stores 0, and a west
+        /// variation is stored as negative, as in ProcessarGxRMC. A sentence with fewer than
+        /// eleven fields throws, and the caller logs it.
         /// </summary>
         private void ProcessarGNRMC(string sentenca)
         {
             var campos = sentenca.Split(',');
-            string variacaoMagneticaStr = campos[10].Replace(".", ",");
+            string variacaoMagneticaStr = campos[10];
 
             UltimaLeitura.Momento = DateTime.Now;
 
             // Extrai a variação magnética (campo 10)
-            double.TryParse(variacaoMagneticaStr, out double variacaoMagnetica);
+            double.TryParse(variacaoMagneticaStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double variacaoMagnetica);
+            if (campos.Length > 11 && campos[11].StartsWith("W")) variacaoMagnetica = -variacaoMagnetica;
             UltimaLeitura.VariacaoMagnetica = variacaoMagnetica;
         }
 
 
         /// <summary>
         /// Takes the true course from field 1 and the speed from field 7, which is the km/h value
-        /// in the NMEA VTG layout. Both use the same comma swap and current-culture parse, so
-        /// unreadable values store 0. A sentence with fewer than eight fields throws.
+        /// in the NMEA VTG layout. Both are parsed with the invariant culture, so unreadable
+        /// values store 0. A sentence with fewer than eight fields throws.
         /// </summary>
         private void ProcessarGNVTG(string sentenca)
         {
             var campos = sentenca.Split(',');
-            string velocidadeStr = campos[7].Replace(".", ",");
-            string cursoVerdadeiroStr = campos[1].Replace(".", ",");
+            string velocidadeStr = campos[7];
+            string cursoVerdadeiroStr = campos[1];
 
             UltimaLeitura.Momento = DateTime.Now;
-            double.TryParse(cursoVerdadeiroStr, out double cursoVerdadeiro);
+            double.TryParse(cursoVerdadeiroStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double cursoVerdadeiro);
             UltimaLeitura.CursoVerdadeiro = cursoVerdadeiro;
 
-            double.TryParse(velocidadeStr, out double velocidade);
+            double.TryParse(velocidadeStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double velocidade);
             UltimaLeitura.Velocidade = velocidade;
         }
 
@@ -899,16 +913,16 @@ namespace OperationControl.Services
             {
                 if (i + 3 < campos.Length)
                 {
-                    // PRN is kept as text. The other three fields use the comma swap and
-                    // current-culture parse, with 0 on failure.
-                    string prnStr = campos[i].Replace(".", ",");
-                    string elevacaoStr = campos[i + 1].Replace(".", ",");
-                    string azimuteStr = campos[i + 2].Replace(".", ",");
-                    string qualidadeSinalStr = campos[i + 3].Replace(".", ",");
+                    // PRN is kept as text. The other three fields are parsed with the invariant
+                    // culture, with 0 on failure.
+                    string prnStr = campos[i];
+                    string elevacaoStr = campos[i + 1];
+                    string azimuteStr = campos[i + 2];
+                    string qualidadeSinalStr = campos[i + 3];
 
-                    double.TryParse(elevacaoStr, out double elevacao);
-                    double.TryParse(azimuteStr, out double azimute);
-                    double.TryParse(qualidadeSinalStr, out double qualidadeSinal);
+                    double.TryParse(elevacaoStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double elevacao);
+                    double.TryParse(azimuteStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double azimute);
+                    double.TryParse(qualidadeSinalStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double qualidadeSinal);
 
                     dadoSentenca.Dados.Add(new GPSSatelitesEmVistaDadosModel
                     {
@@ -948,7 +962,7 @@ namespace OperationControl.Services
             try
             {
                 // Segundo campo: ANGULO da direção do GNSS em formato decimal invertido
-                double angulo = double.Parse(campos[1].Replace(".", ","));
+                double angulo = double.Parse(campos[1], CultureInfo.InvariantCulture);
                 // Field 2 must contain '*'. Without it, index 1 of the split throws, and the catch
                 // logs the error.
                 string nivelConfiabilidade = campos[2].Split('*')[0];
@@ -1084,7 +1098,7 @@ namespace OperationControl.Services
         /// <summary>
         /// Handles RMC from talkers other than GN. It needs at least 12 fields and stores a
         /// position only when the status is A, but it always tries speed, course, date and magnetic
-        /// variation. Speed is stored in knots, as sent. The mode letter maps to fix quality in the
+        /// variation. Speed is stored in km/h. The mode letter maps to fix quality in the
         /// same way as in the GLL parser, and the screen refresh follows.
         /// </summary>
         private void ProcessarGxRMC(string sentenca)
@@ -1143,10 +1157,11 @@ namespace OperationControl.Services
                 }
             }
 
-            // Speed is stored whenever it parses, even when the status is V.
+            // Speed is stored whenever it parses, even when the status is V, converted from knots
+            // to km/h as the VTG parser stores it.
             if (double.TryParse(spkn, NumberStyles.Float, CultureInfo.InvariantCulture, out double spdKn))
             {
-                UltimaLeitura.Velocidade = spdKn;
+                UltimaLeitura.Velocidade = spdKn * 1.852;
             }
 
             // COG (Course Over Ground) se válido
@@ -1263,42 +1278,48 @@ namespace OperationControl.Services
                         writer.Write(request);
                         writer.Flush();
 
-                        using (StreamReader reader = new StreamReader(stream, Encoding.ASCII))
+                        // The first line of the caster's reply decides between streaming and
+                        // giving up. The reply is read byte by byte, so no correction byte sent in
+                        // the same packet is taken from the stream, and the header lines of an
+                        // HTTP reply are skipped up to the blank line.
+                        async Task<string> LerLinha()
                         {
-                            // The first line of the caster's reply decides between streaming and
-                            // giving up.
-                            string? response = await reader.ReadLineAsync();
-                            // If cr cleared the flag while connecting, the reply is ignored and
-                            // the outer loop ends.
-                            if (CorrecaoRTK_Ntrip)
+                            var linha = new StringBuilder();
+                            var umByte = new byte[1];
+                            while (await stream.ReadAsync(umByte, 0, 1) > 0 && umByte[0] != '\n') linha.Append((char)umByte[0]);
+                            return linha.ToString().TrimEnd('\r');
+                        }
+                        string? response = await LerLinha();
+                        if (response.StartsWith("HTTP")) while (await LerLinha() != "") { }
+                        // If cr cleared the flag while connecting, the reply is ignored and
+                        // the outer loop ends.
+                        if (CorrecaoRTK_Ntrip)
+                        {
+                            if (response?.Contains("200 OK") == true)
                             {
-                                if (response?.Contains("200 OK") == true)
-                                {
-                                    Variaveis.MostrarLog("Conexão bem-sucedida ao mountpoint!");
+                                Variaveis.MostrarLog("Conexão bem-sucedida ao mountpoint!");
 
-                                    byte[] buffer = new byte[4096];
-                                    int bytesRead;
-                                    // Loop de recebimento dos dados RTCM
-                                    while (CorrecaoRTK_Ntrip && (bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                                byte[] buffer = new byte[4096];
+                                int bytesRead;
+                                // Loop de recebimento dos dados RTCM
+                                while (CorrecaoRTK_Ntrip && (bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                                {
+                                    if (PortaGps?.IsOpen == true)
                                     {
-                                        if (PortaGps?.IsOpen == true)
-                                        {
-                                            // Chunks are written to the receiver exactly as
-                                            // received, without passing through TratarByteRtcm.
-                                            PortaGps.Write(buffer, 0, bytesRead);
-                                        }
+                                        // Chunks are written to the receiver exactly as
+                                        // received, without passing through TratarByteRtcm.
+                                        PortaGps.Write(buffer, 0, bytesRead);
                                     }
                                 }
-                                else
-                                {
-                                    Variaveis.MostrarLog("Falha na conexão com NTRIP: " + response);
-                                    await Task.Delay(5000); // espera antes de tentar reconectar
-                                    // break leaves the outer while, so a refused request is not
-                                    // retried until cp starts a new loop.
-                                    break;
-                                }
                             }
-
+                            else
+                            {
+                                Variaveis.MostrarLog("Falha na conexão com NTRIP: " + response);
+                                await Task.Delay(5000); // espera antes de tentar reconectar
+                                // break leaves the outer while, so a refused request is not
+                                // retried until cp starts a new loop.
+                                break;
+                            }
                         }
                     }
                 }

@@ -189,7 +189,8 @@ namespace OperationControl.Windows
             // previous Media before creating a new one.
             if (!base_selecionada)
             {
-                sldGNSS_LeverArm.Value = VariaveisControleOperacao.RoverEmFoco.DadosLeitura?.Gps?.LeverArmLateral ?? 0;
+                // The rover reports centimetres and each slider unit is 10 cm.
+                sldGNSS_LeverArm.Value = (VariaveisControleOperacao.RoverEmFoco.DadosLeitura?.Gps?.LeverArmLateral ?? 0) / 10;
                 btnParametros_Atualizar_Click(sender, e);
                 IniciarStreamCameraFrontal();
                 IniciarStreamCameraErvas();
@@ -282,9 +283,9 @@ namespace OperationControl.Windows
                         // true only when the operation status is Pausado.
                         if (dados_leitura.Controle != null) AtualizarDadosTela_Controle(dados_leitura.Controle, dados_leitura.Direcional.AnguloMedio, dados_leitura.Movimentacao.VelocidadeMedia, dados_leitura.Emergencia, !dados_leitura.OperacaoIniciada, dados_leitura.StatusOperacao == StatusOperacao.Pausado);
                         if (dados_leitura.Trajetoria != null) AtualizarDadosTela_Mapa(dados_leitura.Trajetoria);
-                        // In manual mode the course heading is NaN, so the heading indicator gets
-                        // no path course to show.
-                        if (dados_leitura.Gps != null) AtualizarDadosTela_Heading(dados_leitura.Gps.AnguloCarroDefinido, dados_leitura.Modo == ModoOperacao.Manual ? double.NaN : dados_leitura.Trajetoria.AnguloCaminho);
+                        // In manual mode, or without a trajectory, the course heading is NaN, so
+                        // the heading indicator gets no path course to show.
+                        if (dados_leitura.Gps != null) AtualizarDadosTela_Heading(dados_leitura.Gps.AnguloCarroDefinido, dados_leitura.Modo == ModoOperacao.Manual ? double.NaN : dados_leitura.Trajetoria?.AnguloCaminho ?? double.NaN);
                         if (dados_leitura.IMU != null) AtualizarDadosTela_IMU(dados_leitura.IMU.InclinacaoLateral, dados_leitura.IMU.InclinacaoFrontal);
                         if (dados_leitura.LivoxLidar != null) AtualizarDadostela_LIDAR(dados_leitura.LivoxLidar.bboxes);
                     }
@@ -545,8 +546,8 @@ namespace OperationControl.Windows
             // module entry.
             var status_modulo = status_modulo_pendente?.saude_individual?.FirstOrDefault(x => x.label == label);
             var status = status_modulo?.status ?? status_modulo_pendente?.status ?? default;
-            // A missing reason list becomes an empty list, so the join yields an empty string
-            // rather than null.
+            // A missing reason list becomes an empty list, so the join yields an empty string,
+            // which the impediment field shows as "Nenhum".
             var motivos = string.Join(", ", status_modulo?.motivos ?? status_modulo_pendente?.motivos ?? new());
 
             // titulo
@@ -565,7 +566,7 @@ namespace OperationControl.Windows
             lblSaude_Latencia.Content = $"Latência {dispositivo?.Latencia ?? 0} ms";
 
             // impedimento
-            lblSaude_Impedimento.Text = $"Impedimento: {motivos ?? "Nenhum"}";
+            lblSaude_Impedimento.Text = $"Impedimento: {(motivos == "" ? "Nenhum" : motivos)}";
 
             // mandatorio
             bool mandatorio = rover_foco?.ModulosMandatorios?.Any(x => x.Dispositivo == modulo && x.Mandatorio) ?? false;

@@ -3,8 +3,9 @@
  * pseudo-terminal pair: the program opens PortaPrograma and this class is the receiver on the other
  * end. Each command line is kept in Comandos and answered with "$command,<line>,response: OK";
  * "gngga <port> <s>" and "gpths <port> <s>" start GGA and THS output every <s> seconds from the
- * values in the public fields, and "unlog <port>" stops that port's output. RTCM frames written to
- * it (corrections) are kept in Correcoes, and EnviarRtcm sends a frame built around a payload.
+ * values in the public fields, the first after AtrasoSaidaMs, and "unlog <port>" stops that port's
+ * output. Enviar sends any other sentence. RTCM frames written to it (corrections) are kept in
+ * Correcoes, and EnviarRtcm sends a frame built around a payload.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -18,6 +19,8 @@ public sealed class ReceptorUm982 : IDisposable
 {
     public double Latitude = -23.79445076, Longitude = -46.63828528, Altitude = 731.336, SeparacaoGeoide = -21.165, Heading = 77.52;
     public int Qualidade = 4, Satelites = 25;
+    /// <summary>Delay before the first sentence of a log that a command starts, like a receiver waiting for its next epoch.</summary>
+    public int AtrasoSaidaMs = 0;
     public ConcurrentQueue<string> Comandos { get; } = new();
     public ConcurrentQueue<byte[]> Correcoes { get; } = new();
     public string PortaPrograma { get; }
@@ -81,7 +84,7 @@ public sealed class ReceptorUm982 : IDisposable
     }
 
     /// <summary>Writes "$body*checksum", the checksum being the XOR of the body's characters.</summary>
-    private void Enviar(string corpo)
+    public void Enviar(string corpo)
     {
         byte soma = 0;
         foreach (char c in corpo) soma ^= (byte)c;
@@ -125,7 +128,7 @@ public sealed class ReceptorUm982 : IDisposable
             {
                 Action enviar = partes[0] == "gngga" ? EnviarGga : EnviarThs;
                 if (_saidas.Remove(partes[0], out var anterior)) anterior.Timer.Dispose();
-                _saidas[partes[0]] = (porta, new Timer(_ => enviar(), null, TimeSpan.Zero, TimeSpan.FromSeconds(segundos)));
+                _saidas[partes[0]] = (porta, new Timer(_ => enviar(), null, TimeSpan.FromMilliseconds(AtrasoSaidaMs), TimeSpan.FromSeconds(segundos)));
             }
             else if (partes is ["unlog", var parada])
             {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO.Ports;
 using System.Reflection;
 using AgroBase.Models.Enums;
 using AgroBase.Services;
@@ -34,9 +35,9 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
     [Fact]
     public async Task NmeaDoReceptorPreencheLeituraERtcmSaiCruNoMqtt()
     {
-        // The THS parser reads decimals in the culture of the station's Brazilian Windows.
+        // Sentences keep their decimal point whatever the station's culture is.
         var cultura = CultureInfo.DefaultThreadCurrentCulture;
-        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-BR");
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
         try
         {
             await Conectar();
@@ -88,6 +89,28 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
         Assert.Contains($"mode base 957 {boas.Average(a => a.LatDeg).ToString("0.000000000", ci)} "
             + $"{boas.Average(a => a.LonDeg).ToString("0.000000000", ci)} {boas.Average(a => a.AltElipsoidalM).ToString("0.000", ci)}",
             receptor.Comandos);
+    }
+
+    [Fact]
+    public async Task ReceptorQueMandaOutraSentencaAntesDoGgaEhAceito()
+    {
+        receptor.AtrasoSaidaMs = 600;
+        var conexao = Conectar();
+        await Espera.Ate(() => receptor.Comandos.Contains("gngga com3 1"));
+        receptor.Enviar("GNRMC,120000.00,A,2347.66704560,S,04638.29711680,W,0.02,77.5,241226,,,R");
+        await conexao;
+    }
+
+    [Fact]
+    public async Task FalhaNaConfiguracaoDoReceptorParaONtripELiberaNovaFixacao()
+    {
+        APIService.HasInternet = true;
+        bool ntripParado = false;
+        var baseFix = new BaseFixService(new SerialPort(receptor.PortaPrograma), gps);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => baseFix.FixarBaseViaNtripAsync(
+            stopNtrip: () => { ntripParado = true; return Task.CompletedTask; }));
+        Assert.True(ntripParado);
+        Assert.False(baseFix.CorrecaoEmAndamento);
     }
 
     [Fact]
