@@ -19,9 +19,10 @@ namespace OperationControl.Controls
         public AttitudeIndicator()
         {
             InitializeComponent();
-            // The XAML bindings resolve against this control's own properties, and setting
-            // DataContext here also stops a parent's DataContext from flowing in.
-            DataContext = this;
+            // The XAML bindings resolve against this control's own properties through its root
+            // element, so the control's own DataContext still comes from its parent, whose
+            // bindings on RollDeg, PitchDeg and LateralError resolve there.
+            Chrome.DataContext = this;
             // Property callbacks fire only on change, so the border needs an explicit first
             // colouring; with both angles at their 0 default it comes out green.
             UpdateChrome();

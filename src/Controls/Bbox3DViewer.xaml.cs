@@ -46,7 +46,8 @@ namespace OperationControl.Controls
             GLHost.Start(settings);
             GLHost.Ready += OnGLReady;
             GLHost.Render += OnGLRender;
-            GLHost.SizeChanged += (_, __) => Invalidate();
+            // The viewport and frustum follow the host's size, so a resize rebuilds the projection.
+            GLHost.SizeChanged += (_, __) => { UpdateProjection(); Invalidate(); };
             // mouse input
             this.GLHost.MouseWheel += OnWheel;
             this.GLHost.MouseDown += OnMouseDown;

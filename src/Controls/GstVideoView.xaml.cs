@@ -3,7 +3,7 @@
  * separate GStreamer pipeline path alongside it. Start opens SourceUrl and plays it, Stop stops
  * and closes it, and the Unloaded event calls Stop. StartPipeline and Start2 each create the
  * pipeline held in _pipeline and set it playing, and Stop2 tears down whichever one exists. Start2
- * also subscribes a bus handler that Stop2 removes. Both GStreamer starts return early while
+ * also adds a bus signal watch and handler that Stop2 removes. Both GStreamer starts return early while
  * _pipeline is set, so Stop2 must run before either can build a new pipeline.
  */
 using System;
@@ -134,7 +134,7 @@ namespace OperationControl.Controls
                 "d3d11videosink name=vsink sync=false";
 
 
-            _pipeline = new Gst.Pipeline(new Gst.Internal.PipelineHandle((IntPtr)1, false));
+            _pipeline = (Gst.Pipeline)Gst.Parse.Launch(launch);
 
             if (_pipeline == null)
                 throw new InvalidOperationException("Falha ao criar pipeline GStreamer.");
@@ -147,6 +147,13 @@ namespace OperationControl.Controls
             GstVideo.VideoOverlay overlay = _videoSink as GstVideo.VideoOverlay;
             if (overlay == null)
                 throw new InvalidOperationException("O sink não implementa VideoOverlay.");
+
+            // The sink draws into this control's window, within the control's bounds, instead of
+            // opening a window of its own.
+            var janela = Window.GetWindow(this);
+            overlay.WindowHandle = new System.Windows.Interop.WindowInteropHelper(janela).Handle;
+            var origem = TransformToAncestor(janela).Transform(new Point(0, 0));
+            overlay.SetRenderRectangle((int)origem.X, (int)origem.Y, (int)ActualWidth, (int)ActualHeight);
 
             // Bus para mensagens
             _bus = _pipeline.GetBus();
@@ -169,6 +176,7 @@ namespace OperationControl.Controls
             if (_bus != null)
             {
                 _bus.OnMessage -= OnBusMessage;
+                _bus.RemoveSignalWatch();
                 _bus.Dispose();
                 _bus = null;
             }

@@ -122,18 +122,18 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
     /// <summary>
     /// Handles both Checked and Unchecked. Closing zeroes both commands, which through
     /// CommandChanged sends the default directions, so the last key or drag direction is not left
-    /// standing.
+    /// standing, and forgets the held keys, whose key-up a closed pad ignores.
     /// </summary>
     private void OnManualToggle(object s, RoutedEventArgs e)
     {
         var open = TgManual.IsChecked == true;
         AnimateManual(open);
-        if (!open) { SteerCmd = 0; ThrottleCmd = 0; }
+        if (!open) { SteerCmd = 0; ThrottleCmd = 0; _pressedKeys.Clear(); }
 
         // Takes keyboard focus so the preview key handlers below receive arrow and WASD keys.
         Focus();
         
-        VariaveisControleOperacao.RoverEmFoco.Controle.MovimentoAutomatico = !open;
+        VariaveisControleOperacao.RoverEmFoco?.Controle.MovimentoAutomatico = !open;
         VariaveisControleOperacao.EnviarParametrosOperacao(new(){Controle = VariaveisControleOperacao.RoverEmFoco?.Controle});
     }
 
@@ -153,7 +153,10 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
 
         if (instant)
         {
+            // Clears a finished animation, whose held value would override the local Height.
+            ManualContainer.BeginAnimation(HeightProperty, null);
             ManualContainer.Height = targetH;
+            cnvFundo.Height = 64 + targetH;
             if (!open) ManualContainer.Visibility = Visibility.Collapsed;
             return;
         }
@@ -185,7 +188,8 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
             // The chained assignment sets ThrottleCmd first, then SteerCmd, so CommandChanged
             // fires twice.
             case Key.Space:          SteerCmd = ThrottleCmd = 0; break;
-            case Key.Escape:         TgManual.IsChecked = false; OnManualToggle(null, null); break;
+            // Unchecking raises Unchecked, whose handler OnManualToggle closes the pad.
+            case Key.Escape:         TgManual.IsChecked = false; break;
         }
         // Every key pressed while manual mode is open is marked handled, so it does not reach the
         // sliders or the ComboBox.
@@ -211,8 +215,8 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
     {
         if (TgManual.IsChecked != true) return;
         // Starts a drag and applies the press point at once, so a single click also commands
-        // motion.
-        _drag = true; CaptureMouse();
+        // motion. The pad's border takes the capture, so its move and up handlers keep firing.
+        _drag = true; ((UIElement)s).CaptureMouse();
         UpdateFromMouse(e.GetPosition(Pad));
     }
     
@@ -227,7 +231,7 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
     private void Pad_MouseUp(object s, MouseButtonEventArgs e)  
     { 
         _drag = false; 
-        ReleaseMouseCapture(); 
+        ((UIElement)s).ReleaseMouseCapture(); 
         SteerCmd = 0; 
         ThrottleCmd = 0; 
     }

@@ -296,9 +296,12 @@ namespace OperationControl.Controls
             var marker = _features.FirstOrDefault(x => x.Id == id);
             if (marker == null) return;
 
-            // Only the marker's point and arrow leave the shared layer; its colour entry in
-            // _markerColors is kept.
+            // The marker's point and arrow leave the shared layer and its trail and prediction
+            // layers leave the map, so adding the id again creates one new pair; its colour entry
+            // in _markerColors is kept.
             _features.Remove(marker);
+            foreach (var camada in _map.Map.Layers.Where(l => l.Name == "traj_" + id || l.Name == "pred_" + id).ToList())
+                _map.Map.Layers.Remove(camada);
             UpdateFeatures();
         }
 

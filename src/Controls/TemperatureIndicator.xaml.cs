@@ -2,8 +2,9 @@
  * Shows a temperature reading as labelled text, plus a white marker sliding over a green-to-red
  * bar, and blinks a translucent red overlay while the value is critical. Value changes move the
  * marker, animated if AnimateOnChange is set, and re-check the critical state. Min and Max
- * changes, load and resize only reposition the marker, without animation. The blink is a
- * storyboard held in _blinkSb, started on entering the critical zone and stopped on leaving it.
+ * changes and resize only reposition the marker, without animation; load also re-checks the
+ * critical state. The blink is a storyboard held in _blinkSb, started on entering the critical
+ * zone and stopped on leaving it or on unload.
  */
 using System;
 using System.Windows;
@@ -70,8 +71,10 @@ namespace OperationControl.Controls
         {
             InitializeComponent();
 
-            // Atualiza o marcador ao carregar e ao redimensionar.
-            Loaded += (_, __) => UpdateMarker(false);
+            // Atualiza o marcador ao carregar e ao redimensionar. The blink stops on unload and is
+            // started again on load if the value is still critical.
+            Loaded += (_, __) => { UpdateMarker(false); UpdateCriticalBlink(); };
+            Unloaded += (_, __) => StopBlink();
             SizeChanged += (_, __) => UpdateMarker(false);
         }
 

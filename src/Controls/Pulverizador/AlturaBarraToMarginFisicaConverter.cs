@@ -30,8 +30,8 @@ namespace OperationControl.Controls.Pulverizador {
 
             // --- Se valor inválido ou zero → barra colada na base ---
             if (alturaReal <= 0 || double.IsNaN(alturaReal) || double.IsInfinity(alturaReal)) {
-                // With the defaults, this gives 1006 - 430 - 49 = 527 px.
-                return new Thickness(0, GroundTop - Top80Px - BarraOffset, 0, 0);
+                // With the defaults, this gives 1006 - 49 = 957 px, the margin of a 0 cm height.
+                return new Thickness(0, GroundTop - BarraOffset, 0, 0);
             }
 
             // --- Vai para o eixo onde 0 cm = base da roda ---
@@ -45,10 +45,10 @@ namespace OperationControl.Controls.Pulverizador {
                 topMargin = Top80Px;
 
             // --- Clamp extra: nunca ultrapassar altura máxima física do vidro ---
-            double minAbs = GroundTop - Top80Px - BarraOffset;
-            // minAbs is 527 with the defaults, so the result is never below 527. For example, a
+            double minAbs = GroundTop - AlturaMaxCm - BarraOffset;
+            // minAbs is 807 with the defaults, so the result is never below 807. For example, a
             // height of 100 gives 1006 - 100 - 49 = 857, but a height of 600 would give 357 and is
-            // raised to 527.
+            // raised to 807, the margin of the 150 cm maximum.
             if (topMargin < minAbs)
                 topMargin = minAbs;
 
