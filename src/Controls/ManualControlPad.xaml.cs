@@ -151,12 +151,14 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
         if (open && ManualContainer.Visibility != Visibility.Visible)
             ManualContainer.Visibility = Visibility.Visible;
 
+        // The background canvas covers the 64 px button row plus the panel's target height.
+        cnvFundo.Height = 64 + targetH;
+
         if (instant)
         {
             // Clears a finished animation, whose held value would override the local Height.
             ManualContainer.BeginAnimation(HeightProperty, null);
             ManualContainer.Height = targetH;
-            cnvFundo.Height = 64 + targetH;
             if (!open) ManualContainer.Visibility = Visibility.Collapsed;
             return;
         }
@@ -165,8 +167,6 @@ public partial class ManualControlPad : UserControl, System.ComponentModel.INoti
         // When closing, collapsing waits for the animation to finish so the shrink stays visible.
         if (!open) anim.Completed += (_, __) => ManualContainer.Visibility = Visibility.Collapsed;
         ManualContainer.BeginAnimation(HeightProperty, anim);
-        // The background canvas covers the 64 px button row plus the panel's target height.
-        cnvFundo.Height = 64 + targetH;
     }
 
     protected override void OnPreviewKeyDown(KeyEventArgs e)

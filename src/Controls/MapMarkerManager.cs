@@ -300,8 +300,7 @@ namespace OperationControl.Controls
             // layers leave the map, so adding the id again creates one new pair; its colour entry
             // in _markerColors is kept.
             _features.Remove(marker);
-            foreach (var camada in _map.Map.Layers.Where(l => l.Name == "traj_" + id || l.Name == "pred_" + id).ToList())
-                _map.Map.Layers.Remove(camada);
+            marker.RemoveTrajectory(_map);
             UpdateFeatures();
         }
 
@@ -462,6 +461,13 @@ namespace OperationControl.Controls
                     Style = null
                 };
                 _map.Map.Layers.Add(_predLayer, 0);
+            }
+
+            //Remover do mapa as camadas que CreateTrajectory criou
+            public void RemoveTrajectory(MapControl _map)
+            {
+                _map.Map.Layers.Remove(_trajLayer);
+                _map.Map.Layers.Remove(_predLayer);
             }
 
 
