@@ -62,10 +62,10 @@ namespace OperationControl.Services
         /// </summary>
         private int _lastReadHeartbeat = -1;
 
-        public BaseFixService(SerialPort Porta, GpsService _service)
+        public BaseFixService(SerialPort porta, GpsService service)
         {
-            _Porta = Porta;
-            gpsService = _service;
+            _Porta = porta;
+            gpsService = service;
         }
 
         /// <summary>

@@ -79,9 +79,9 @@ namespace OperationControl.Services
         /// </summary>
         private bool LoopRTK_Ntrip = false;
         /// <summary>
-        /// Requested NTRIP state. cp sets it, cr clears it, and the loops in
-        /// AplicarCorrecaoRTK_Ntrip test it to decide whether to go on. It is also copied into the
-        /// reading on each screen update.
+        /// Requested NTRIP state. IniciarCorrecaoNtrip sets it, PararCorrecaoNtrip clears it, and
+        /// the loops in AplicarCorrecaoRTK_Ntrip test it to decide whether to go on. It is also
+        /// copied into the reading on each screen update.
         /// </summary>
         private bool CorrecaoRTK_Ntrip = false;
         public int TaxaAmostragemHz = 5;
@@ -342,9 +342,9 @@ namespace OperationControl.Services
         }
         /// <summary>
         /// Builds the lever-arm model and the base-fix service, then awaits the base-fix attempt
-        /// with fixed port names, base id and limits. cp and cr are passed as the NTRIP activate
-        /// and deactivate callbacks. If the attempt reports failure, the fixed base command list is
-        /// written instead, with 60 as the fixing time.
+        /// with fixed port names, base id and limits. IniciarCorrecaoNtrip and PararCorrecaoNtrip
+        /// are passed as the NTRIP activate and deactivate callbacks. If the attempt reports
+        /// failure, the fixed base command list is written instead, with 60 as the fixing time.
         /// </summary>
         public async Task ConfigurarModulo()
         {
@@ -365,8 +365,8 @@ namespace OperationControl.Services
                    segsFixEstavel: 120,
                    maxJanelaSegs: 600,
                    madK: 3.5,
-                   startNtrip: () => cp(),
-                   stopNtrip: () => cr());
+                   startNtrip: () => IniciarCorrecaoNtrip(),
+                   stopNtrip: () => PararCorrecaoNtrip());
 
             if (!sucesso)
             {
@@ -392,8 +392,8 @@ namespace OperationControl.Services
 
                             string[] comandos = new string[]
                             {
-                                $"config {porta_usb} 115200\r\n",
-                                $"config {porta_saida} 115200\r\n",
+                                $"config {porta_usb} {DefaultBaudRate}\r\n",
+                                $"config {porta_saida} {DefaultBaudRate}\r\n",
                 $"unlog com1\r\n",
                 $"unlog com2\r\n",
                 $"unlog com3\r\n",
@@ -557,8 +557,7 @@ namespace OperationControl.Services
                 {
                     // ToArray gives the callee its own array, so clearing the list next does not
                     // change the frame passed on.
-                    var msg = _rtcmMsg.ToArray();
-                    OnRtcmMessage(msg);
+                    OnRtcmMessage(_rtcmMsg.ToArray());
                     _rtcmMsg.Clear();
                     _rtcmTotalBytes = -1;
                 }
@@ -1063,7 +1062,6 @@ namespace OperationControl.Services
             var campos = sentenca.Split(',');
             if (campos.Length < 17) return; // $GxGSA padrão: 18 campos
 
-            string talker = campos[0].Substring(1, 2);           // GN, GP, GL, GA, GB
             // The fix-type number is cast to TiposDimensaoCorrecaoGPS without a range check, so
             // that enum's values have to match the GSA codes.
             var modoFix = (TiposDimensaoCorrecaoGPS)GPSUtils.ParseInt(campos[2]); // 1=sem fix, 2=2D, 3=3D
@@ -1103,9 +1101,8 @@ namespace OperationControl.Services
         /// </summary>
         private void ProcessarGxRMC(string sentenca)
         {
-            string talker = sentenca;
             // Exemplo GP/GN: $GxRMC,hhmmss.sss,A,2345.6789,S,04645.1234,W,dd.d,DDD.d,ddmmyy,DDD.d,E,mode*cs
-            var campos = talker.Split(',');
+            var campos = sentenca.Split(',');
             if (campos.Length < 12) return; // precisa minimamente até o mode (pode ser menor em algumas saídas)
 
             string utcHhmmssSss = campos[1];    // hhmmss.sss
@@ -1187,13 +1184,12 @@ namespace OperationControl.Services
                 // sentence is skipped and PortaGPS_DataReceived logs the error.
                 int year = 2000 + int.Parse(yy, CultureInfo.InvariantCulture);
 
-                // dYear holds the day digits and is passed as the day argument. An impossible
-                // value such as month 13 makes the constructor throw; that exception is swallowed,
-                // so DataHora keeps its old value.
-                if (int.TryParse(dd, out int dYear) && int.TryParse(MM, out int dMon) &&
+                // An impossible value such as month 13 makes the constructor throw; that exception
+                // is swallowed, so DataHora keeps its old value.
+                if (int.TryParse(dd, out int dDay) && int.TryParse(MM, out int dMon) &&
                     int.TryParse(hh, out int dHour) && int.TryParse(mm, out int dMin) && int.TryParse(ss, out int dSec))
                 {
-                    try { utcDate = new DateTime(year, dMon, dYear, dHour, dMin, dSec, DateTimeKind.Utc); }
+                    try { utcDate = new DateTime(year, dMon, dDay, dHour, dMin, dSec, DateTimeKind.Utc); }
                     catch { }
                 }
             }
@@ -1291,8 +1287,8 @@ namespace OperationControl.Services
                         }
                         string? response = await LerLinha();
                         if (response.StartsWith("HTTP")) while (await LerLinha() != "") { }
-                        // If cr cleared the flag while connecting, the reply is ignored and
-                        // the outer loop ends.
+                        // If PararCorrecaoNtrip cleared the flag while connecting, the reply is
+                        // ignored and the outer loop ends.
                         if (CorrecaoRTK_Ntrip)
                         {
                             if (response?.Contains("200 OK") == true)
@@ -1317,7 +1313,7 @@ namespace OperationControl.Services
                                 Variaveis.MostrarLog("Falha na conexão com NTRIP: " + response);
                                 await Task.Delay(5000); // espera antes de tentar reconectar
                                 // break leaves the outer while, so a refused request is not
-                                // retried until cp starts a new loop.
+                                // retried until IniciarCorrecaoNtrip starts a new loop.
                                 break;
                             }
                         }
@@ -1330,7 +1326,7 @@ namespace OperationControl.Services
                 }
             }
 
-            // Cleared when the loop ends, so a later cp can start it again.
+            // Cleared when the loop ends, so a later IniciarCorrecaoNtrip can start it again.
             LoopRTK_Ntrip = false;
         }
         #endregion
@@ -1365,7 +1361,7 @@ namespace OperationControl.Services
         /// awaiting it, so the returned task is already complete. If a loop is still running, the
         /// new one returns at once, and the running loop continues because the flag is set again.
         /// </summary>
-        private async Task cp()
+        private async Task IniciarCorrecaoNtrip()
         {
             Variaveis.MostrarLog("Iniciando correção NTRIP...");
             CorrecaoRTK_Ntrip = true;
@@ -1375,7 +1371,7 @@ namespace OperationControl.Services
         /// Only clears the request flag. The running loop stops at its next check, so corrections
         /// may still flow briefly after this returns.
         /// </summary>
-        private async Task cr()
+        private async Task PararCorrecaoNtrip()
         {
             Variaveis.MostrarLog("Parando correção NTRIP...");
             CorrecaoRTK_Ntrip = false;

@@ -132,11 +132,11 @@ public sealed class GnssSerialTests(BaseMqtt base_) : IDisposable
         Environment.SetEnvironmentVariable("NTRIP_PORTA", caster.Porta.ToString());
         await Conectar();
         APIService.HasInternet = true;
-        await Chamar("cp");
+        await Chamar("IniciarCorrecaoNtrip");
         var quadro = ReceptorUm982.QuadroRtcm(caster.Payload);
         await Espera.Ate(() => receptor.Correcoes.Any(c => c.SequenceEqual(quadro)));
 
-        await Chamar("cr");
+        await Chamar("PararCorrecaoNtrip");
         await Task.Delay(300);
         int recebidas = receptor.Correcoes.Count;
         await Task.Delay(500);
