@@ -54,7 +54,6 @@ namespace OperationControl.Models
                 // failures are logged instead of escaping the MQTT handler.
                 try
                 {
-                    var device_id = message.Mensagem;
 
                     VariaveisControleOperacao.AdicionarNovoRoverNaRede(message.Mensagem);
                 }

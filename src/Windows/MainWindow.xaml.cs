@@ -287,7 +287,7 @@ namespace OperationControl.Windows
                         // the heading indicator gets no path course to show.
                         if (dados_leitura.Gps != null) AtualizarDadosTela_Heading(dados_leitura.Gps.AnguloCarroDefinido, dados_leitura.Modo == ModoOperacao.Manual ? double.NaN : dados_leitura.Trajetoria?.AnguloCaminho ?? double.NaN);
                         if (dados_leitura.IMU != null) AtualizarDadosTela_IMU(dados_leitura.IMU.InclinacaoLateral, dados_leitura.IMU.InclinacaoFrontal);
-                        if (dados_leitura.LivoxLidar != null) AtualizarDadostela_LIDAR(dados_leitura.LivoxLidar.bboxes);
+                        if (dados_leitura.LivoxLidar != null) AtualizarDadosTela_LIDAR(dados_leitura.LivoxLidar.bboxes);
                     }
                 }
                 catch (Exception ex)
@@ -473,8 +473,8 @@ namespace OperationControl.Windows
                 {
                     case T_Code.MOV: use = rover_foco.DadosLeitura?.Movimentacao?.Dados?.FirstOrDefault(x => x.ID == mod_label)?.Iniciado ?? false; break;
                     case T_Code.DIR: use = rover_foco.DadosLeitura?.Direcional?.Dados?.FirstOrDefault(x => x.ID == mod_label)?.Iniciado ?? false; break;
-                    case T_Code.ATU: use = rover_foco.DadosLeitura.Atuador.Iniciados.TryGetValue(mod_label, out bool iniciado) ? iniciado : false; break;
-                    case T_Code.SEN: use = rover_foco.DadosLeitura.Iniciados.TryGetValue(mod_label, out bool iniciado2) ? iniciado2 : false; break;
+                    case T_Code.ATU: use = rover_foco.DadosLeitura.Atuador.Iniciados.TryGetValue(mod_label, out bool atuadorIniciado) ? atuadorIniciado : false; break;
+                    case T_Code.SEN: use = rover_foco.DadosLeitura.Iniciados.TryGetValue(mod_label, out bool sensorIniciado) ? sensorIniciado : false; break;
                     case T_Code.GPS: use = rover_foco.DadosLeitura.Gps.Inicializado; break;
                 }
             }
@@ -701,11 +701,11 @@ namespace OperationControl.Windows
                 var pc_performance = RoverEmFoco?.DadosLeitura?.DadosPerformance;
                 graficoAcompanhamento.Atualizar(inicial, momento,
                 [
-                    new GraficoModel.GraficoParametrosModel { Label = "GPU", Unidade = "%", Valor = (pc_performance?.GPU_load != null ? (double?)pc_performance?.GPU_load : null) },
-                    new GraficoModel.GraficoParametrosModel { Label = "GPU", Unidade = "°C", Valor = (pc_performance?.GPU_temp != null ? (double?)pc_performance?.GPU_temp : null) },
-                    new GraficoModel.GraficoParametrosModel { Label = "CPU", Unidade = "%", Valor = (pc_performance?.CPU_load != null ? (double?)pc_performance?.CPU_load : null) },
-                    new GraficoModel.GraficoParametrosModel { Label = "CPU", Unidade = "°C", Valor = (pc_performance?.CPU_temp != null ? (double?)pc_performance?.CPU_temp : null) },
-                    new GraficoModel.GraficoParametrosModel { Label = "RAM", Unidade = "MB", Valor = (pc_performance?.RAM_usage != null ? (double?)pc_performance?.RAM_usage : null) },
+                    new GraficoModel.GraficoParametrosModel { Label = "GPU", Unidade = "%", Valor = pc_performance?.GPU_load },
+                    new GraficoModel.GraficoParametrosModel { Label = "GPU", Unidade = "°C", Valor = pc_performance?.GPU_temp },
+                    new GraficoModel.GraficoParametrosModel { Label = "CPU", Unidade = "%", Valor = pc_performance?.CPU_load },
+                    new GraficoModel.GraficoParametrosModel { Label = "CPU", Unidade = "°C", Valor = pc_performance?.CPU_temp },
+                    new GraficoModel.GraficoParametrosModel { Label = "RAM", Unidade = "MB", Valor = pc_performance?.RAM_usage },
                 ]);
             }
 
@@ -920,8 +920,8 @@ namespace OperationControl.Windows
 
                         // The base can only start a fix with an RTK or float RTK solution from the
                         // local receiver.
-                        List<TiposCorrecaoGPS> fix_rtk_rtk = [TiposCorrecaoGPS.RTK, TiposCorrecaoGPS.RTKFlutuante];
-                        var qualidade_apto = fix_rtk_rtk.Contains(GpsService?.UltimaLeitura?.QualidadeFix ?? 0);
+                        List<TiposCorrecaoGPS> fix_rtk = [TiposCorrecaoGPS.RTK, TiposCorrecaoGPS.RTKFlutuante];
+                        var qualidade_apto = fix_rtk.Contains(GpsService?.UltimaLeitura?.QualidadeFix ?? 0);
                         var fix_liberado = GpsService?.BaseFix?.CorrecaoAbsoluta ?? false;
                         // The button text doubles as state: "Parar" means a fix run started in
                         // btnGNSS_FixarBase_Click is still going.
@@ -1301,7 +1301,7 @@ namespace OperationControl.Windows
         }
 
         // Telemetria do LIDAR
-        public void AtualizarDadostela_LIDAR(List<LivoxBboxModel> bboxes)
+        public void AtualizarDadosTela_LIDAR(List<LivoxBboxModel> bboxes)
         {
             // The lidar boxes list is handed as is to the 3D viewer on the UI thread.
             System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
