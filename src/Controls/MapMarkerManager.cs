@@ -438,7 +438,7 @@ namespace OperationControl.Controls
             private List<IFeature> _predFeatures = new();
 
             //Criar trajetória deste marker
-            public void CreateTrajectory(MapControl _map)
+            public void CreateTrajectory(MapControl map)
             {
                 // Must run before any UpdateData that carries lat or lon, because
                 // UpdateRoverPosition writes to _trajLayer directly. Running it twice for one
@@ -450,7 +450,7 @@ namespace OperationControl.Controls
                     DataSource = _trajProvider,
                     Style = null
                 };
-                _map.Map.Layers.Add(_trajLayer, 0);
+                map.Map.Layers.Add(_trajLayer, 0);
 
 
                 _predProvider = new MemoryProvider(_predFeatures);
@@ -460,14 +460,14 @@ namespace OperationControl.Controls
                     DataSource = _predProvider,
                     Style = null
                 };
-                _map.Map.Layers.Add(_predLayer, 0);
+                map.Map.Layers.Add(_predLayer, 0);
             }
 
             //Remover do mapa as camadas que CreateTrajectory criou
-            public void RemoveTrajectory(MapControl _map)
+            public void RemoveTrajectory(MapControl map)
             {
-                _map.Map.Layers.Remove(_trajLayer);
-                _map.Map.Layers.Remove(_predLayer);
+                map.Map.Layers.Remove(_trajLayer);
+                map.Map.Layers.Remove(_predLayer);
             }
 
 
@@ -620,9 +620,9 @@ namespace OperationControl.Controls
 
                 // The alpha of the WPF colour is ignored; arrows are always drawn with alpha 230.
                 var strokeColor = new Mapsui.Styles.Color(
-                    (int)wpfColor.R,
-                    (int)wpfColor.G,
-                    (int)wpfColor.B,
+                    wpfColor.R,
+                    wpfColor.G,
+                    wpfColor.B,
                     230
                 );
 
@@ -637,7 +637,7 @@ namespace OperationControl.Controls
             /// UpdateData calls this without an argument, so the rings use their base scales of
             /// 0.55, 0.95 and 1.4.
             /// </summary>
-            private void SetStyles(double _pulseFactor = 1)
+            private void SetStyles(double pulseFactor = 1)
             {
                 if (Point.Styles == null) Point.Styles = new List<IStyle>();
                 else Point.Styles.Clear();
@@ -662,7 +662,7 @@ namespace OperationControl.Controls
                 // CAMADAS DE ONDA CIRCULAR
                 Point.Styles.Add(new SymbolStyle
                 {
-                    SymbolScale = _pulseFactor * 0.55,
+                    SymbolScale = pulseFactor * 0.55,
                     Fill = new Mapsui.Styles.Brush(new Mapsui.Styles.Color(markerColor.R, markerColor.G, markerColor.B, 120)),
                     Outline = null
                 });
@@ -671,14 +671,14 @@ namespace OperationControl.Controls
                 // core at scale 0.22, which gives a fading halo around the point.
                 Point.Styles.Add(new SymbolStyle
                 {
-                    SymbolScale = _pulseFactor * 0.95,
+                    SymbolScale = pulseFactor * 0.95,
                     Fill = new Mapsui.Styles.Brush(new Mapsui.Styles.Color(markerColor.R, markerColor.G, markerColor.B, 70)),
                     Outline = null
                 });
 
                 Point.Styles.Add(new SymbolStyle
                 {
-                    SymbolScale = _pulseFactor * 1.4,
+                    SymbolScale = pulseFactor * 1.4,
                     Fill = new Mapsui.Styles.Brush(new Mapsui.Styles.Color(markerColor.R, markerColor.G, markerColor.B, 30)),
                     Outline = null
                 });
@@ -792,9 +792,9 @@ namespace OperationControl.Controls
                         Line = new Mapsui.Styles.Pen(
                             Mapsui.Styles.Color.FromArgb(
                                 255,
-                                (int)Color.R,
-                                (int)Color.G,
-                                (int)Color.B),
+                                Color.R,
+                                Color.G,
+                                Color.B),
                             4)
                     };
 
@@ -806,9 +806,9 @@ namespace OperationControl.Controls
                         Line = new Mapsui.Styles.Pen(
                             Mapsui.Styles.Color.FromArgb(
                                 180,
-                                (int)Color.R,
-                                (int)Color.G,
-                                (int)Color.B),
+                                Color.R,
+                                Color.G,
+                                Color.B),
                             2)
                     };
                 }

@@ -335,17 +335,17 @@ namespace OperationControl.Controls
             // Loaded, so the list is rebuilt if the control is loaded again.
             _baseOptions = new List<BaseLayerOption>
             {
-                new BaseLayerOption {Name = "OpenStreetMap", CreateLayer = () => {var tiles = KnownTileSources.Create();var t = new TileLayer(tiles) {Name = "_BaseTile"};return t; }},
-                new BaseLayerOption {Name = "OpenCycleMap",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.OpenCycleMap);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "OpenCycleMapTransport",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.OpenCycleMapTransport);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "EsriWorldBoundariesAndPlaces",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldBoundariesAndPlaces);var t = new TileLayer(tiles) {Name = "_BaseTile"}; return t;}},
-                new BaseLayerOption {Name = "EsriWorldDarkGrayBase",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldDarkGrayBase);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "EsriWorldPhysical",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldPhysical);var t = new TileLayer(tiles) {Name = "_BaseTile"}; return t;}},
-                new BaseLayerOption {Name = "EsriWorldReferenceOverlay",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldReferenceOverlay);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "EsriWorldShadedRelief",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldShadedRelief);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "EsriWorldTopo",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldTopo);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "EsriWorldTransportation",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.EsriWorldTransportation);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
-                new BaseLayerOption {Name = "BKGTopPlusColor",	CreateLayer = () => {var tiles = KnownTileSources.Create(KnownTileSource.BKGTopPlusColor);var t = new TileLayer(tiles) {Name = "_BaseTile"};return t;}},
+                new BaseLayerOption {Name = "OpenStreetMap", CreateLayer = () => new TileLayer(KnownTileSources.Create()) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "OpenCycleMap",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.OpenCycleMap)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "OpenCycleMapTransport",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.OpenCycleMapTransport)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldBoundariesAndPlaces",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldBoundariesAndPlaces)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldDarkGrayBase",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldDarkGrayBase)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldPhysical",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldPhysical)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldReferenceOverlay",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldReferenceOverlay)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldShadedRelief",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldShadedRelief)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldTopo",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldTopo)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "EsriWorldTransportation",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.EsriWorldTransportation)) {Name = "_BaseTile"}},
+                new BaseLayerOption {Name = "BKGTopPlusColor",	CreateLayer = () => new TileLayer(KnownTileSources.Create(KnownTileSource.BKGTopPlusColor)) {Name = "_BaseTile"}},
                 new BaseLayerOption {Name = "Deep Zoom (Empty)",	CreateLayer = () => {return null;}},
             };
 
@@ -768,9 +768,7 @@ namespace OperationControl.Controls
             }
 
             // Serializa para GeoJSON
-            var geoJsonWriter = new GeoJsonWriter();
-            string outputGeoJson = geoJsonWriter.Write(featureCollection);
-            return outputGeoJson;
+            return new GeoJsonWriter().Write(featureCollection);
         }
 
         /// <summary>
@@ -836,16 +834,14 @@ namespace OperationControl.Controls
 
             Mapa.Refresh();
             // Centres on the first coordinate of the first road. In EPSG:4326 data, X holds
-            // longitude and Y latitude. The local names here are the reverse of their contents,
-            // and passing them swapped gives SetView latitude = Y and longitude = X. Scale 1 means
-            // one map unit per pixel, a close zoom. An empty collection throws on index 0, and the
-            // error is only logged.
+            // longitude and Y latitude. Scale 1 means one map unit per pixel, a close zoom. An
+            // empty collection throws on index 0, and the error is only logged.
             try
             {
-                double latitude = ((dynamic)RuasMapaCarregado[0].Feature).Geometry.Coordinate.X;
-                double longitude = ((dynamic)RuasMapaCarregado[0].Feature).Geometry.Coordinate.Y;
+                double longitude = ((dynamic)RuasMapaCarregado[0].Feature).Geometry.Coordinate.X;
+                double latitude = ((dynamic)RuasMapaCarregado[0].Feature).Geometry.Coordinate.Y;
 
-                SetView(longitude, latitude, scale: 1);
+                SetView(latitude, longitude, scale: 1);
             }
             catch (Exception ex)
             {
@@ -947,10 +943,10 @@ namespace OperationControl.Controls
                     // one that carries a third value, is silently dropped rather than failing the
                     // export.
                     if (parts.Length == 2 &&
-                        double.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var lat) &&
-                        double.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var lon))
+                        double.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var lon) &&
+                        double.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var lat))
                     {
-                        coordList.Add(new List<double> { lat, lon });
+                        coordList.Add(new List<double> { lon, lat });
                     }
                 }
 

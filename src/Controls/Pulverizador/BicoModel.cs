@@ -10,10 +10,10 @@ namespace OperationControl.Controls.Pulverizador {
     public class BicoModel : INotifyPropertyChanged {
         public int Index { get; set; }
 
-        private double _angulo;
+        private double _anguloControle;
         public double AnguloControle {
-            get => _angulo;
-            set { _angulo = value; OnPropertyChanged(); }
+            get => _anguloControle;
+            set { _anguloControle = value; OnPropertyChanged(); }
         }
 
         /// <summary>
@@ -22,22 +22,22 @@ namespace OperationControl.Controls.Pulverizador {
         /// </summary>
         public double OpeningAngle { get; set; }
 
-        private bool _isOn;
+        private bool _isCommandOn;
         public bool IsCommandOn {
-            get => _isOn;
-            set { _isOn = value; OnPropertyChanged(); }
+            get => _isCommandOn;
+            set { _isCommandOn = value; OnPropertyChanged(); }
         }
 
-        private bool _spr;
+        private bool _isSpraying;
         public bool IsSpraying {
-            get => _spr;
-            set { _spr = value; OnPropertyChanged(); }
+            get => _isSpraying;
+            set { _isSpraying = value; OnPropertyChanged(); }
         }
 
-        private double _vz;
+        private double _vazao;
         public double Vazao {
-            get => _vz;
-            set { _vz = value; OnPropertyChanged(); }
+            get => _vazao;
+            set { _vazao = value; OnPropertyChanged(); }
         }
 
         public double TempoAtuado { get; set; }
