@@ -1,10 +1,11 @@
 /*
  * Plays a network video stream through the FFME MediaElement named Media in the XAML, with a
  * separate GStreamer pipeline path alongside it. Start opens SourceUrl and plays it, Stop stops
- * and closes it, and the Unloaded event calls Stop. StartPipeline and Start2 each create the
- * pipeline held in _pipeline and set it playing, and Stop2 tears down whichever one exists. Start2
- * also adds a bus signal watch and handler that Stop2 removes. Both GStreamer starts return early while
- * _pipeline is set, so Stop2 must run before either can build a new pipeline.
+ * and closes it, and the Unloaded event calls Stop. StartPipeline and StartUdpPipeline each
+ * create the pipeline held in _pipeline and set it playing, and StopPipeline tears down whichever
+ * one exists. StartUdpPipeline also adds a bus signal watch and handler that StopPipeline removes.
+ * Both GStreamer starts return early while _pipeline is set, so StopPipeline must run before
+ * either can build a new pipeline.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -33,13 +34,13 @@ namespace OperationControl.Controls
 
 
         /// <summary>
-        /// Non-null means a pipeline exists: both start methods use it as their guard and Stop2
-        /// resets it to null.
+        /// Non-null means a pipeline exists: both start methods use it as their guard and
+        /// StopPipeline resets it to null.
         /// </summary>
         private Gst.Pipeline _pipeline;
         private Gst.Element _videoSink;
         /// <summary>
-        /// Kept so Stop2 can unsubscribe the same handler and dispose the bus it came from.
+        /// Kept so StopPipeline can unsubscribe the same handler and dispose the bus it came from.
         /// </summary>
         private Gst.Bus _bus;
 
@@ -113,17 +114,17 @@ namespace OperationControl.Controls
             _pipeline.Add(sink);
 
             // The || stops at the first failed link. After either exception _pipeline stays set,
-            // so later start calls return at the guard until Stop2 runs.
+            // so later start calls return at the guard until StopPipeline runs.
             if (!src.Link(conv) || !conv.Link(sink))
                 throw new Exception("Falha ao linkar o pipeline.");
 
-            // No bus or sink is stored on this path, so Stop2 only sets the state to Null and
+            // No bus or sink is stored on this path, so StopPipeline only sets the state to Null and
             // disposes the pipeline.
             _pipeline.SetState(Gst.State.Playing);
         }
 
 
-        public void Start2()
+        public void StartUdpPipeline()
         {
             if (_pipeline != null) return;
 
@@ -166,7 +167,7 @@ namespace OperationControl.Controls
         }
 
 
-        public void Stop2()
+        public void StopPipeline()
         {
             if (_pipeline == null) return;
             // Moving to Null first stops the streaming before the handler is detached and the
